@@ -230,10 +230,10 @@ int32_t RpResetPrinter(int32_t sessionId)
     return SUCCESS;
 }
 
-int32_t RpGetStatus(int32_t sessionId, uint32_t *status_)
+int32_t RpGetStatus(int32_t sessionId, uint32_t *statusWord)
 {
     CHECK(check(sessionId));
-    *status_ = status();
+    *statusWord = status();
     return SUCCESS;
 }
 

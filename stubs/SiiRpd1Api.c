@@ -19,7 +19,7 @@ enum
 #define CHECK(call) do { int32_t errval = (call); if (errval != SUCCESS) return errval; } while (0)
 
 static char dir[4096];
-static int32_t session, lastSession, locked, off;
+static int32_t session, locked, off;
 static volatile int watching;
 static int (*callback)(uint32_t);
 static pthread_t watcher;
@@ -176,7 +176,7 @@ int32_t RpOpenMonPrinterW(int32_t type, const uint16_t *printerName)
         return ERR_OPENED;
     }
     snprintf(dir, sizeof dir, "%s", name);
-    return session = ++lastSession;
+    return session = 1;
 }
 
 int32_t RpCloseMonPrinter(int32_t sessionId)

@@ -922,7 +922,7 @@ namespace NorreTec
 
         private int CBFuncProc(UInt32 status)
         {
-            StatusCallback((ASB)SetReturnStatus(status));
+            StatusCallback?.Invoke((ASB)SetReturnStatus(status));
 
             return 0;
         }

@@ -75,15 +75,19 @@ namespace NorreTec.Tests
         public void StatusCallback()
         {
             ASB seen = 0;
+            StatusAPI.StatusCallbackHandler handler = status => seen = status;
             Write("status", "0x10");
             Open();
             Assert.Equal(ErrorCode.ERR_PARAM, statusAPI.SetStatusBack());
-            statusAPI.StatusCallback += status => seen = status;
+            statusAPI.StatusCallback += handler;
             Assert.Equal(ErrorCode.SUCCESS, statusAPI.SetStatusBack());
             Assert.True(SpinWait.SpinUntil(() => seen == ASB.ASB_RECEIPT_END, 2000));
             Write("status", "0x80");
             Assert.True(SpinWait.SpinUntil(() => seen == ASB.ASB_COVER_OPEN, 2000));
             Assert.Equal(ErrorCode.ERR_EXIST, statusAPI.SetStatusBack());
+            statusAPI.StatusCallback -= handler;
+            Write("status", "0x10");
+            Thread.Sleep(300);
             Assert.Equal(ErrorCode.SUCCESS, statusAPI.CancelStatusBack());
             Assert.Equal(ErrorCode.ERR_WITHOUT_CB, statusAPI.CancelStatusBack());
         }

@@ -220,7 +220,7 @@ namespace NorreTec
                     errval = (ErrorCode)DllLoad.RpGetStatus(sessionId, ref status);
                     if (errval != 0)
                     {
-                        lastError = (ErrorCode)errval;
+                        lastError = errval;
                     }
                 }
                 catch
@@ -251,7 +251,7 @@ namespace NorreTec
 
                 if ((int)errval < 0)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                     return errval;
                 }
                 sessionId = (Int32)errval;
@@ -283,7 +283,7 @@ namespace NorreTec
                     return errval;
                 }
 
-                lastError = (ErrorCode)errval;
+                lastError = errval;
             }
             catch
             {
@@ -301,7 +301,7 @@ namespace NorreTec
                 errval = (ErrorCode)DllLoad.RpLockPrinter(sessionId, (UInt32)timeout);
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -322,7 +322,7 @@ namespace NorreTec
                 errval = (ErrorCode)DllLoad.RpUnlockPrinter(sessionId);
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -364,14 +364,14 @@ namespace NorreTec
             try
             {
                 int i = 0;
-                UInt32 len = (UInt32)4096;
+                UInt32 len = 4096;
                 byte[] dataBytes = new byte[len];
                 errval = ComDirectIOEx(cmd, ref dataBytes, timeout, true, option);
                 len = (UInt32)dataBytes.Length;
                 if (errval == ErrorCode.SUCCESS)
                 {
                     byte[] tempBytes = new byte[len];
-                    while ((int)len > 0)
+                    while (len > 0)
                     {
                         if (dataBytes[i] == 0x02)
                         {
@@ -403,7 +403,7 @@ namespace NorreTec
 
             try
             {
-                byte[] data = new byte[(Int32)0];
+                byte[] data = new byte[0];
                 errval = ComDirectIOEx(cmd, ref data, timeout, true, 0);
                 if (errval != ErrorCode.SUCCESS)
                 {
@@ -515,7 +515,7 @@ namespace NorreTec
 
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -542,7 +542,7 @@ namespace NorreTec
                 errval = (ErrorCode)DllLoad.RpGetCounter(sessionId, index2, ref data);
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -561,10 +561,10 @@ namespace NorreTec
 
             try
             {
-                errval = (ErrorCode)DllLoad.RpGetCounter(sessionId, (UInt16)index, ref data);
+                errval = (ErrorCode)DllLoad.RpGetCounter(sessionId, index, ref data);
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -585,7 +585,7 @@ namespace NorreTec
                 errval = (ErrorCode)DllLoad.RpResetCounter(sessionId, (UInt16)index);
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -606,7 +606,7 @@ namespace NorreTec
                 errval = (ErrorCode)DllLoad.RpResetCounter(sessionId, index);
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -632,7 +632,7 @@ namespace NorreTec
                 errval = (ErrorCode)DllLoad.RpGetType(sessionId, ref typeId, ref font, ref exrom, ref special);
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -667,7 +667,7 @@ namespace NorreTec
                 }
                 else
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -704,7 +704,7 @@ namespace NorreTec
                 }
                 else
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -729,7 +729,7 @@ namespace NorreTec
                 errval = (ErrorCode)DllLoad.RpOpenDrawer(sessionId, (byte)drawer, (byte)pulse);
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -749,7 +749,7 @@ namespace NorreTec
                 errval = (ErrorCode)DllLoad.RpSendDataFileW(sessionId, fileName);
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -769,7 +769,7 @@ namespace NorreTec
                 errval = ComDirectSendRead(cmdName, readType, ref data, timeout, readFlag);
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -788,7 +788,7 @@ namespace NorreTec
             try
             {
                 int i = 0;
-                UInt32 len = (UInt32)4096;
+                UInt32 len = 4096;
                 byte[] dataBytes = new byte[len];
                 errval = ComDirectSendRead(cmdName, readType, ref dataBytes, timeout, true);
                 len = (UInt32)dataBytes.Length;
@@ -797,7 +797,7 @@ namespace NorreTec
                     if (len != 0)
                     {
                         byte[] tempBytes = new byte[len];
-                        while ((int)len > 0)
+                        while (len > 0)
                         {
                             if (dataBytes[i] == 0x02)
                             {
@@ -816,7 +816,7 @@ namespace NorreTec
                 }
                 else
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -838,7 +838,7 @@ namespace NorreTec
 
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
 
             }
@@ -869,7 +869,7 @@ namespace NorreTec
                 }
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -902,7 +902,7 @@ namespace NorreTec
                 }
                 if (errval != ErrorCode.SUCCESS)
                 {
-                    lastError = (ErrorCode)errval;
+                    lastError = errval;
                 }
             }
             catch
@@ -922,7 +922,7 @@ namespace NorreTec
 
         private int CBFuncProc(UInt32 status)
         {
-            StatusCallback?.Invoke((ASB)SetReturnStatus(status));
+            StatusCallback?.Invoke(SetReturnStatus(status));
 
             return 0;
         }

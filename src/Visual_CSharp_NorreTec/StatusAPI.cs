@@ -218,7 +218,7 @@ namespace NorreTec
                 try
                 {
                     errval = (ErrorCode)DllLoad.RpGetStatus(sessionId, ref status);
-                    if (errval != 0)
+                    if (errval != ErrorCode.SUCCESS)
                     {
                         lastError = errval;
                     }
@@ -931,67 +931,67 @@ namespace NorreTec
         {
             ASB rc = 0;
 
-            if ((dwStatus & 0x00000001) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_VP_ERR) != 0)
             {
                 rc = (rc | ASB.ASB_VP_ERR);
             }
-            if ((dwStatus & 0x00000002) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_HEAD_ERR) != 0)
             {
                 rc = (rc | ASB.ASB_HEAD_ERR);
             }
-            if ((dwStatus & 0x00000002) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_HEAD_ERR) != 0)
             {
                 rc = (rc | ASB.ASB_HEAD_ERR);
             }
-            if ((dwStatus & 0x00000004) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_HEAD_TEMPERATUR_ERR) != 0)
             {
                 rc = (rc | ASB.ASB_HEAD_TEMPERATUR_ERR);
             }
-            if ((dwStatus & 0x00000008) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_AUTOCUTTER_ERR) != 0)
             {
                 rc = (rc | ASB.ASB_AUTOCUTTER_ERR);
             }
-            if ((dwStatus & 0x00000010) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_RECEIPT_END) != 0)
             {
                 rc = (rc | ASB.ASB_RECEIPT_END);
             }
-            if ((dwStatus & 0x00000080) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_COVER_OPEN) != 0)
             {
                 rc = (rc | ASB.ASB_COVER_OPEN);
             }
-            if ((dwStatus & 0x00000100) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_PAPER_FEED) != 0)
             {
                 rc = (rc | ASB.ASB_PAPER_FEED);
             }
-            if ((dwStatus & 0x00000400) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_NOW_PRINTING) != 0)
             {
                 rc = (rc | ASB.ASB_NOW_PRINTING);
             }
-            if ((dwStatus & 0x00000800) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_RETURN_WAITING) != 0)
             {
                 rc = (rc | ASB.ASB_RETURN_WAITING);
             }
-            if ((dwStatus & 0x00008000) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_DRAWER_KICK) != 0)
             {
                 rc = (rc | ASB.ASB_DRAWER_KICK);
             }
-            if ((dwStatus & 0x00010000) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_FLASH_MEMORY_REWRITING) != 0)
             {
                 rc = (rc | ASB.ASB_FLASH_MEMORY_REWRITING);
             }
-            if ((dwStatus & 0x00020000) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_PERIPHERAL_EQUIPMENT) != 0)
             {
                 rc = (rc | ASB.ASB_PERIPHERAL_EQUIPMENT);
             }
-            if ((dwStatus & 0x20000000) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_AUTORECOVER_ERR) != 0)
             {
                 rc = (rc | ASB.ASB_AUTORECOVER_ERR);
             }
-            if ((dwStatus & 0x40000000) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_UNRECOVER_ERR) != 0)
             {
                 rc = (rc | ASB.ASB_UNRECOVER_ERR);
             }
-            if ((dwStatus & 0x80000000) != 0)
+            if ((dwStatus & (UInt32)ASB.ASB_NO_RESPONSE) != 0)
             {
                 rc = (rc | ASB.ASB_NO_RESPONSE);
             }

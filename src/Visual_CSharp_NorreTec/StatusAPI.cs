@@ -534,12 +534,12 @@ namespace NorreTec
 
             try
             {
-                UInt16 index2 = (ushort)index;
+                UInt16 counterIndex = (ushort)index;
                 if (type == true)
                 {
-                    index2 += 128;
+                    counterIndex += 128;
                 }
-                errval = (ErrorCode)DllLoad.RpGetCounter(sessionId, index2, ref data);
+                errval = (ErrorCode)DllLoad.RpGetCounter(sessionId, counterIndex, ref data);
                 if (errval != ErrorCode.SUCCESS)
                 {
                     lastError = errval;
